@@ -1,0 +1,71 @@
+using System.Windows;
+using System.Windows.Controls;
+using Wpf.Ui.Controls;
+using IxtaVex.ViewModels.Pages;
+
+namespace IxtaVex.Views.Pages
+{
+    public partial class ChartPage : Page, INavigableView<ChartViewModel>
+    {
+        public ChartViewModel ViewModel
+        {
+            get;
+        }
+
+        public ChartPage(ChartViewModel viewModel)
+        {
+            ViewModel = viewModel;
+            DataContext = this;
+
+            InitializeComponent();
+
+        }
+
+        /// <summary>
+        /// On load, the toggle and the period combo take their state from
+        /// ViewModel.AcquisitionMode. The period can be chosen only while the mode is on.
+        /// </summary>
+        void LoadAcquisitionMode(object sender, RoutedEventArgs e)
+        {
+            //正常処理のみ、エラー蓄積のファイルは捨てる方式の場合
+            if (ViewModel.AcquisitionMode)
+            {
+                toggleAcquisitionMode.IsChecked = true;
+                comboAcquisitionPeriod.IsEnabled = true;
+            }
+            else
+            {
+                toggleAcquisitionMode.IsChecked = false;
+                comboAcquisitionPeriod.IsEnabled = false;
+            }
+        }
+
+        /// <summary>
+        /// IsChecked is bool?, so an indeterminate (null) toggle counts as off.
+        /// </summary>
+        void ChangeAcquisitionMode(object sender, RoutedEventArgs e)
+        {
+            //正常処理のみ、エラー蓄積のファイルは捨てる方式の場合
+            if (toggleAcquisitionMode.IsChecked == true)
+            {
+                ViewModel.AcquisitionMode = true;
+                comboAcquisitionPeriod.IsEnabled = true;
+            }
+            else
+            {
+                ViewModel.AcquisitionMode = false;
+                comboAcquisitionPeriod.IsEnabled = false;
+            }
+        }
+
+        /// <summary>
+        /// Each chart display starts from the top of the page.
+        /// </summary>
+        void ShowChart(object sender, RoutedEventArgs e)
+        {
+            // ビューをリセット
+            ChartPageScroll.ScrollToTop();
+        }
+    }
+
+}
