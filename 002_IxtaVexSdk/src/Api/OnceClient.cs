@@ -20,12 +20,13 @@ namespace IxtaVex.Sdk.Api
         public OnceClient(string apiKey, string apiKeySecret)
         {
             
-            // Relative paths in every request are resolved against this base. The authenticator is
-            // given the base without the version segment.
-            var options = new RestClientOptions("https://api.1nce.com/management-api/v1")
+            // Relative paths in every request are resolved against this base, read from
+            // IXTAVEX_API_URL when set. The authenticator is given the base without the version segment.
+            var baseUrl = Environment.GetEnvironmentVariable("IXTAVEX_API_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://api.1nce.com/management-api";
+            var options = new RestClientOptions(baseUrl + "/v1")
             {
                 Authenticator = new OnceAuthenticator(
-                    "https://api.1nce.com/management-api",
+                    baseUrl,
                     apiKey,
                     apiKeySecret
                 )

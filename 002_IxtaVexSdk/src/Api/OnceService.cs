@@ -769,7 +769,7 @@ public class OnceService : IOnceService
         if (no == 2)
         {
             device.Info ??= new();
-            device.Info.DeviceSettingRequest = new LastGetSettingRequest { MsgId = msg.Msgid, Time = DateTimeOffset.Now, Response = false };
+            device.Info.DeviceSettingRequest = new LastGetSettingRequest { RequestId = request.RequestId, MsgId = msg.Msgid, Time = DateTimeOffset.Now, Response = false };
         }
 
         var payload = await RequestActionAsync(client, device.Device, requestMode, token, msg, timeout);

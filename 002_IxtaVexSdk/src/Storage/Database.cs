@@ -757,7 +757,7 @@ SELECT
  AND ch=@ch
  ORDER BY time
 ";
-            return cn.Query<TelemetryItem>(selectSql, new { Device = device, Ch = ch, Start = start, End = end }, transaction: tr);
+            return cn.Query<TelemetryItem>(selectSql, new { device = device, ch = ch, start = start, end = end }, transaction: tr);
         }
 
         private IEnumerable<MonitorItem> SelectMonitor(string device, DateTimeOffset? start, DateTimeOffset? end, SqliteConnection cn, SqliteTransaction tr)
