@@ -765,11 +765,12 @@ public class OnceService : IOnceService
         _db.Put(request);
 
         // Only read number 2 is tracked as the device's last setting request. The device is saved
-        // after the wait, whether a payload came back or not.
+        // after the wait, whether a payload came back or not. The request id is not known yet; it
+        // is stored empty, not null, since the required member must be present when read back.
         if (no == 2)
         {
             device.Info ??= new();
-            device.Info.DeviceSettingRequest = new LastGetSettingRequest { RequestId = request.RequestId, MsgId = msg.Msgid, Time = DateTimeOffset.Now, Response = false };
+            device.Info.DeviceSettingRequest = new LastGetSettingRequest { RequestId = string.Empty, MsgId = msg.Msgid, Time = DateTimeOffset.Now, Response = false };
         }
 
         var payload = await RequestActionAsync(client, device.Device, requestMode, token, msg, timeout);
