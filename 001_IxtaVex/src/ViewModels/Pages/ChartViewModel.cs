@@ -793,7 +793,6 @@ namespace IxtaVex.ViewModels.Pages
             var monitorSeries = new LineSeries
             {
                 DataFieldX = nameof(MonitorItem.LocalTime),
-                DataFieldY = nameof(MonitorItem.Value),
                 Color = colors[4],
                 MarkerType = MarkerType.Circle
             };

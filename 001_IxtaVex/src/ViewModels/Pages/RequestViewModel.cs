@@ -211,7 +211,7 @@ public partial class RequestViewModel(
             // After a user cancel the resulting exception is only logged, with no snackbar shown.
             if (!token.IsCancellationRequested)
             {
-                _ = _snackbarService.Show(
+                _snackbarService.Show(
                     $"リクエストの取得に失敗しました",
                     $"{ex.Message}",
                     ControlAppearance.Danger,
@@ -276,7 +276,7 @@ public partial class RequestViewModel(
         {
             _log.Error(ex, ex.ToString());
 
-            _ = _snackbarService.Show(
+            _snackbarService.Show(
                     $"リクエストのキャンセルに失敗しました",
                     $"{ex.Message}",
                     ControlAppearance.Danger,

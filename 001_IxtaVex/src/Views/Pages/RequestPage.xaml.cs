@@ -48,7 +48,7 @@ namespace IxtaVex.Views.Pages
             PayloadDataGrid.Header = $"送信内容";
             // Parsing and re-serialising reformats the payload for display. The payload must be
             // valid JSON, or Parse throws.
-            ViewModel.Payloads = new(new string[] { (System.Text.Json.Nodes.JsonNode.Parse(payload ?? "").ToString()) });
+            ViewModel.Payloads = new List<string>(new string[] { (System.Text.Json.Nodes.JsonNode.Parse(payload ?? "").ToString()) });
         }
 
         private void DataGridSorting(object sender, DataGridSortingEventArgs e)

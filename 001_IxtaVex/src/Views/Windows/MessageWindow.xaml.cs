@@ -12,6 +12,7 @@ namespace IxtaVex.Views.Windows
         public MessageWindow(string message)
         {
             InitializeComponent();
+            MessageText.Text = message;
         }
 
         /// <summary>
