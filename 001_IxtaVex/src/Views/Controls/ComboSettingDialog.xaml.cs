@@ -25,7 +25,8 @@ namespace IxtaVex.Views.Controls
             InitializeComponent();
 
             // The current setting starts ticked, so it can be changed again.
-            foreach (var name in viewModel.ComboItemNames ?? new List<string>())
+            ChList.ItemsSource = viewModel.ChNames;
+            foreach (var name in (viewModel.ComboItemNames ?? new List<string>()).Where(ChList.Items.Contains))
             {
                 ChList.SelectedItems.Add(name);
             }

@@ -2,6 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using Wpf.Ui.Controls;
 using IxtaVex.ViewModels.Pages;
+using IxtaVex.Models;
+using IxtaVex.Sdk.Entities;
 
 namespace IxtaVex.Views.Pages
 {
@@ -55,6 +57,31 @@ namespace IxtaVex.Views.Pages
             {
                 ViewModel.AcquisitionMode = false;
                 comboAcquisitionPeriod.IsEnabled = false;
+            }
+        }
+
+        /// <summary>
+        /// A device picked by the user becomes the selected one. The list also follows the view
+        /// model's choice, which arrives here as the device already selected and is left alone.
+        /// </summary>
+        void ChangeDevice(object sender, SelectionChangedEventArgs e)
+        {
+            if (((ComboBox)sender).SelectedItem is SelectionItem<DeviceItem> item && item.Value.Device != ViewModel.Selected?.Value.Device)
+            {
+                ViewModel.Selected = item;
+                ViewModel.DeviceChangedCommand.Execute(null);
+            }
+        }
+
+        /// <summary>
+        /// The period list is filled before the view model's timer exists; a period chosen after
+        /// that resets the timer and is saved.
+        /// </summary>
+        void ChangeAcquisitionPeriod(object sender, SelectionChangedEventArgs e)
+        {
+            if (ViewModel.Timer != null && ViewModel.SelectedPeriod != null)
+            {
+                ViewModel.ChangeAcquisitionPeriodCommand.Execute(null);
             }
         }
 
