@@ -3,7 +3,7 @@
 // the real API: it serves only the routes OnceClient and OnceAuthenticator call, with the JSON they
 // read, and keeps its state in memory. Accounts and devices come from devices.json. Uplinks are fed
 // through the stand-in's own route POST /stub/devices/{iccid}/messages (body = the device's JSON,
-// optional ?time= to stamp it earlier). Start: dotnet run --project stubs/OnceApi --urls http://127.0.0.1:5080
+// optional ?time= to stamp it earlier). Start: dotnet run --project stubs/OnceApi -- --urls http://127.0.0.1:5080
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
