@@ -50,6 +50,9 @@ public static class Program
         SimDevice? Own(HttpContext ctx, string iccid) =>
             ((Account)ctx.Items["account"]!).Devices.FirstOrDefault(d => d.Iccid == iccid);
 
+        IEnumerable<ActionRequestRecord> OwnRequests(HttpContext ctx) =>
+            state.Requests.Where(r => Own(ctx, r.DeviceId) is not null);
+
         app.MapPost("/oauth/token", async (HttpContext ctx) =>
         {
             var form = await ctx.Request.ReadFormAsync();
@@ -119,13 +122,9 @@ public static class Program
             {
                 var d = Own(ctx, id);
                 if (d is null) return Results.NotFound();
-                var window = Window(d, protocol, startDateTime, endDateTime);
-                var offset = int.TryParse(nextToken, out var n) ? n : 0;
-                var size = pageSize is > 0 ? pageSize.Value : 20;
-                var page = window.Skip(offset).Take(size)
-                    .Select(m => new { deviceId = m.DeviceId, time = m.Time, payload = m.Payload });
-                var next = offset + size < window.Count ? (offset + size).ToString() : null;
-                return Results.Json(new { items = page, nextToken = next });
+                var (page, next) = Page(Window(d, protocol, startDateTime, endDateTime), pageSize, nextToken);
+                var items = page.Select(m => new { deviceId = m.DeviceId, time = m.Time, payload = m.Payload });
+                return Results.Json(new { items, nextToken = next });
             }
         });
 
@@ -173,8 +172,7 @@ public static class Program
         {
             lock (state)
             {
-                var devices = ((Account)ctx.Items["account"]!).Devices.Select(d => d.Iccid).ToHashSet();
-                var mine = state.Requests.Where(r => devices.Contains(r.DeviceId));
+                var mine = OwnRequests(ctx);
                 if (key is not ("active" or "archived"))
                 {
                     var one = mine.FirstOrDefault(r => r.RequestId == key);
@@ -185,10 +183,8 @@ public static class Program
                     .Where(r => (r.Status is "SCHEDULED" or "IN_PROGRESS") == (key == "active"))
                     .OrderBy(r => r.CreatedTime).ToList();
                 if (sort == "-created") list.Reverse();
-                var offset = int.TryParse(nextToken, out var n) ? n : 0;
-                var size = pageSize is > 0 ? pageSize.Value : 20;
-                var next = offset + size < list.Count ? (offset + size).ToString() : null;
-                return Results.Json(new { items = list.Skip(offset).Take(size), nextToken = next }, Camel);
+                var (items, next) = Page(list, pageSize, nextToken);
+                return Results.Json(new { items, nextToken = next }, Camel);
             }
         });
 
@@ -196,8 +192,7 @@ public static class Program
         {
             lock (state)
             {
-                var devices = ((Account)ctx.Items["account"]!).Devices.Select(d => d.Iccid).ToHashSet();
-                var request = state.Requests.FirstOrDefault(r => r.RequestId == requestId && devices.Contains(r.DeviceId));
+                var request = OwnRequests(ctx).FirstOrDefault(r => r.RequestId == requestId);
                 if (request is null) return Results.NotFound();
                 if (request.Status != "SCHEDULED") return Results.Json(new { message = $"request is {request.Status}" }, statusCode: 409);
                 request.Status = "CANCELLED";
@@ -224,10 +219,17 @@ public static class Program
     /// <summary>Remaining volume in MB: the quota less the payload bytes the device exchanged.</summary>
     private static double Remaining(SimDevice d) => Math.Max(0, d.Quota.Volume - d.BytesExchanged / 1_000_000.0);
 
-    /// <summary>The device's UDP messages within the bounds, oldest first.</summary>
+    /// <summary>The device's UDP messages within the bounds, oldest first (every message is UDP).</summary>
     private static List<HistoryMessage> Window(SimDevice d, string? protocol, DateTimeOffset? start, DateTimeOffset? end) =>
-        d.History
-            .Where(m => protocol is null || protocol == "UDP")
-            .Where(m => (start is null || m.Time >= start) && (end is null || m.Time <= end))
-            .ToList();
+        protocol is null or "UDP"
+            ? d.History.Where(m => (start is null || m.Time >= start) && (end is null || m.Time <= end)).ToList()
+            : new();
+
+    /// <summary>One page of the list; the token is the offset of the next page, null after the last.</summary>
+    private static (IEnumerable<T> Items, string? Next) Page<T>(List<T> list, int? pageSize, string? nextToken)
+    {
+        var offset = int.TryParse(nextToken, out var n) ? n : 0;
+        var size = pageSize is > 0 ? pageSize.Value : 20;
+        return (list.Skip(offset).Take(size), offset + size < list.Count ? (offset + size).ToString() : null);
+    }
 }
