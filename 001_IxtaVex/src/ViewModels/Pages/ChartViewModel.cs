@@ -399,10 +399,9 @@ namespace IxtaVex.ViewModels.Pages
                 var temp = new List<int>();
                 foreach (var item in ComboItemNames)
                 {
-                    // ChNames lists only enabled channels. The stored value is the position in
-                    // that list plus one, and GetComboItem reads it back as an index into
-                    // Conf.Chs.
-                    int index = ChNames.IndexOf(item) + 1;
+                    // The stored value is the enabled channel's index in Conf.Chs, which is how
+                    // GetComboItem reads it back.
+                    int index = current.Conf.Chs.FindIndex(c => c.IsEnabled && c.Name == item);
                     if (index != -1)
                     {
                         temp.Add(index);

@@ -46,9 +46,9 @@ namespace IxtaVex.Views.Pages
             
             ViewModel.SelectRequest = select;
             PayloadDataGrid.Header = $"送信内容";
-            // Parsing and re-serialising reformats the payload for display. The payload must be
-            // valid JSON, or Parse throws.
-            ViewModel.Payloads = new List<string>(new string[] { (System.Text.Json.Nodes.JsonNode.Parse(payload ?? "").ToString()) });
+            // Parsing and re-serialising reformats the payload for display. A null payload shows
+            // as empty; any other payload must be valid JSON, or Parse throws.
+            ViewModel.Payloads = new List<string>(new string[] { payload == null ? string.Empty : System.Text.Json.Nodes.JsonNode.Parse(payload).ToString() });
         }
 
         private void DataGridSorting(object sender, DataGridSortingEventArgs e)

@@ -69,8 +69,8 @@ namespace IxtaVex.Views.Windows
             }
 
             string deviceListString = string.Empty;
-            // The retention notice appears on every start. With flagged devices, the text only
-            // gains one extra blank line.
+            // The retention notice appears on every start. With flagged devices, their names
+            // follow it after a blank line.
             if (deviceList.Count > 0)
             {
                 deviceListString = string.Join("\r\n", deviceList);
@@ -82,7 +82,7 @@ namespace IxtaVex.Views.Windows
                               $"1NCEプラットフォームに7日間データ保持しています。\r\n" +
                               $"（8日以降は消えてしまいます）\r\n" +
                               $"期間内に本アプリで”データ取得”を実施してください。\r\n" +
-                              $"\n",
+                              $"\n{deviceListString}",
                     HorizontalContentAlignment = HorizontalAlignment.Center,
                     VerticalContentAlignment = VerticalAlignment.Center,
                     CloseButtonText = "OK",
