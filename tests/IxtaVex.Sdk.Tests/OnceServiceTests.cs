@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using IxtaVex.Sdk.Api;
@@ -77,6 +78,9 @@ public class OnceServiceTests : StandInTest
         Assert.Equal(500, info!.Quota!.TotalVolume);
         Assert.InRange(info.Quota.Volume, 499.9, 499.99999);
         Assert.Equal(new DateTime(2027, 12, 31, 23, 59, 59), info.Quota.ExpiryTime);
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        Assert.Equal(new DateTime(2027, 12, 31, 23, 59, 59), info.Quota.ExpiryTime);
+        Assert.InRange(Device(IccidA).CreatedAt!.Value, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now);
         var position = Assert.Single(info.Position!.Coordinates!);
         Assert.Equal((35.6812, 139.7671), (position.Latitude, position.Longitude));
     }
@@ -165,6 +169,8 @@ public class OnceServiceTests : StandInTest
         var recorded = Device(IccidA).Info!.DeviceSettingRequest!;
         Assert.Equal(setting.Msgid, recorded.MsgId);
         Assert.Equal("設定取得", Assert.Single(Service.GetRequest(setting.Msgid)).Title);
+        var read = new ActionRead(new ActionMaint { Msgid = setting.Msgid, No = 2 });
+        Assert.Equal(read, ActionRead.Deserialize(read.Serialize()));
     }
 
     [Fact]

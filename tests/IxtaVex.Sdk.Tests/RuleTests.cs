@@ -52,6 +52,8 @@ public class RuleTests : StandInTest
         var device = Register(AuthB);
 
         await Assert.ThrowsAsync<OnceTimeoutException>(() => Service.DeviceOutputAsync(device, 0, 1, timeout: 1));
+        using var cancel = new CancellationTokenSource(500);
+        Assert.Null(await Service.DeviceAuthAsync(AuthB, AuthB.Serial, AuthB.Key, cancel.Token, timeout: 20000));
 
         var text = new string('x', 500);
         var error = await Assert.ThrowsAnyAsync<Exception>(() =>

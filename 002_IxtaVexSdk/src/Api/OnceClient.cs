@@ -489,7 +489,7 @@ namespace IxtaVex.Sdk.Api
                 Encoder = JavaScriptEncoder.Create(UnicodeRanges.All),
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase
             };
-            var item = JsonSerializer.Deserialize<RequestHistoryItem>(response.Content);
+            var item = JsonSerializer.Deserialize<RequestHistoryItem>(response.Content, options);
             // A payload that does not parse is logged, and the item is still returned without
             // Message.
             if (!string.IsNullOrEmpty(item.Payload))
@@ -623,12 +623,17 @@ namespace IxtaVex.Sdk.Api
                 throw;
             }
 
+            // An empty body after the delete leaves nothing to read.
+            if (string.IsNullOrEmpty(response.Content))
+            {
+                return;
+            }
             var options = new JsonSerializerOptions
             {
                 Encoder = JavaScriptEncoder.Create(UnicodeRanges.All),
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase
             };
-            var item = JsonSerializer.Deserialize<RequestHistoryItem>(response.Content);
+            var item = JsonSerializer.Deserialize<RequestHistoryItem>(response.Content, options);
             if (!string.IsNullOrEmpty(item.Payload))
             {
                 try

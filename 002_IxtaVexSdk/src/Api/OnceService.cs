@@ -508,9 +508,15 @@ public class OnceService : IOnceService
         var sw = Stopwatch.StartNew();
         // Polls history every interval until a record carries this request's message id. The
         // timeout is checked before each wait, so the real wait can overrun it by up to one
-        // interval plus one history call. With 90000 and 3000, that is about 30 polls.
+        // interval plus one history call. With 90000 and 3000, that is about 30 polls. A cancelled
+        // token ends the wait with null.
         while (true)
         {
+            if (token.IsCancellationRequested)
+            {
+                return null;
+            }
+
             if (sw.ElapsedMilliseconds > timeout)
             {
                 throw new OnceTimeoutException();

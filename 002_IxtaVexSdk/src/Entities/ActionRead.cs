@@ -26,5 +26,5 @@ public record ActionRead(ActionMaint Maint){
   };
 
   public string Serialize() => JsonSerializer.Serialize(this, _options);
-  public static ActionMessage? Deserialize(string json) => JsonSerializer.Deserialize<ActionMessage>(json, _options);
+  public static ActionRead? Deserialize(string json) => JsonSerializer.Deserialize<ActionRead>(json, _options);
 }

@@ -22,5 +22,5 @@ public record ActionRequestRead(string Payload,
   /// The output is camel-case, and null members are omitted.
   /// </summary>
   public string Serialize() => JsonSerializer.Serialize(this, _options);
-  public static ActionRequest? Deserialize(string json) => JsonSerializer.Deserialize<ActionRequest>(json, _options);
+  public static ActionRequestRead? Deserialize(string json) => JsonSerializer.Deserialize<ActionRequestRead>(json, _options);
 }

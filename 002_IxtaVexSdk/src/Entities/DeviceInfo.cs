@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace IxtaVex.Sdk.Entities
 {
@@ -28,10 +29,10 @@ namespace IxtaVex.Sdk.Entities
 
         /// <summary>
         /// Throws FormatException when ExpiryDate does not match the pattern exactly, since it is
-        /// parsed without a fallback. Null provider means the current culture, so "2025-03-01
-        /// 14:30:00" gives a DateTime of Unspecified kind.
+        /// parsed without a fallback. It is read in the invariant culture whatever the machine's,
+        /// so "2025-03-01 14:30:00" gives a DateTime of Unspecified kind.
         /// </summary>
-        public DateTime ExpiryTime => DateTime.ParseExact(ExpiryDate, "yyyy-MM-dd HH:mm:ss", null);
+        public DateTime ExpiryTime => DateTime.ParseExact(ExpiryDate, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
     }
 
     public record DevicePosition

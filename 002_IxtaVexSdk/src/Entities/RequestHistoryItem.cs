@@ -5,7 +5,7 @@ namespace IxtaVex.Sdk.Entities
 {
     /// <summary>
     /// An action request, as the API lists it and as the request table stores it. The API fields
-    /// carry their own camelCase names because some callers parse it without options.
+    /// carry their own camelCase names, since deviceId differs from the property's name.
     /// </summary>
     public record RequestHistoryItem
     {

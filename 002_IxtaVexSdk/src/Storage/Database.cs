@@ -295,7 +295,7 @@ namespace IxtaVex.Sdk.Storage
             using var tr = cn.BeginTransaction();
             try
             {
-                cn.Execute("CREATE TABLE IF NOT EXISTS release (revision INTEGER PRIMARY KEY, note TEXT, time TEXT)");
+                cn.Execute("CREATE TABLE IF NOT EXISTS release (revision INTEGER PRIMARY KEY, note TEXT, time TEXT)", transaction: tr);
 
                 var revision = cn.ExecuteScalar<long?>("SELECT max(revision) FROM release", transaction: tr);
 
@@ -344,16 +344,16 @@ namespace IxtaVex.Sdk.Storage
                 {
                     cn.Execute("INSERT INTO release (revision, note, time) VALUES (3, '第3版', '2024-11-04 00:00:00.0+09:00')", transaction: tr);
 
-                    var deviceColumns = cn.Query<string>("SELECT name FROM PRAGMA_TABLE_INFO('device')", tr);
+                    var deviceColumns = cn.Query<string>("SELECT name FROM PRAGMA_TABLE_INFO('device')", transaction: tr);
                     if (deviceColumns.Where(na => na == "information").Count() == 0)
                     {
-                        cn.Execute("ALTER TABLE device ADD COLUMN information TEXT");
+                        cn.Execute("ALTER TABLE device ADD COLUMN information TEXT", transaction: tr);
                     }
 
-                    var requestColumns = cn.Query<string>("SELECT name FROM PRAGMA_TABLE_INFO('request')", tr);
+                    var requestColumns = cn.Query<string>("SELECT name FROM PRAGMA_TABLE_INFO('request')", transaction: tr);
                     if (requestColumns.Where(na => na == "title").Count() == 0)
                     {
-                        cn.Execute("ALTER TABLE request ADD COLUMN title TEXT");
+                        cn.Execute("ALTER TABLE request ADD COLUMN title TEXT", transaction: tr);
                     }
 
                     revision = 3;
@@ -363,12 +363,12 @@ namespace IxtaVex.Sdk.Storage
                 {
                     cn.Execute("INSERT INTO release (revision, note, time) VALUES (4, '第4版', '2024-11-04 00:00:00.0+09:00')", transaction: tr);
 
-                    var requestColumns = cn.Query<string>("SELECT name FROM PRAGMA_TABLE_INFO('request')", tr);
+                    var requestColumns = cn.Query<string>("SELECT name FROM PRAGMA_TABLE_INFO('request')", transaction: tr);
                     // The column list is checked again here, so a file that already has title from
                     // revision 3 only gets its release row.
                     if (requestColumns.Where(na => na == "title").Count() == 0)
                     {
-                        cn.Execute("ALTER TABLE request ADD COLUMN title TEXT");
+                        cn.Execute("ALTER TABLE request ADD COLUMN title TEXT", transaction: tr);
                     }
 
                     revision = 4;

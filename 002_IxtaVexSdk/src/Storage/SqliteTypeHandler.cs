@@ -1,6 +1,7 @@
 using Dapper;
 
 using System.Data;
+using System.Globalization;
 
 namespace IxtaVex.Sdk.Storage;
 
@@ -22,7 +23,7 @@ internal abstract class SqliteTypeHandler<T> : SqlMapper.TypeHandler<T>
 internal class DateTimeOffsetHandler : SqliteTypeHandler<DateTimeOffset>
 {
     public override DateTimeOffset Parse(object value)
-        => DateTimeOffset.Parse((string) value);
+        => DateTimeOffset.Parse((string) value, CultureInfo.InvariantCulture);
 }
 
 internal class GuidHandler : SqliteTypeHandler<Guid>
